@@ -135,7 +135,7 @@ public class App : Application
         powerItem.Header = L.Get(active ? "disconnect_vpn" : "connect_vpn");
         // The toggle is greyed out while connecting or stopping, and clickable only in a settled
         // state.
-        powerItem.IsEnabled = status is VpnStatus.Disconnected or VpnStatus.Connected;
+        powerItem.IsEnabled = status is VpnStatus.Stopped or VpnStatus.Connected;
         quitItem.Header = L.Get("tray_quit");
     }
 }

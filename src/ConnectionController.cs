@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Sylavia;
 using Sylavia.Shared;
 using static Sylavia.Shared.APIClient;
-using Sylavia.Shared.WinPlatform;
 using Sylavia.Tunnel;
 
 namespace Sylavia;
@@ -240,7 +239,7 @@ public sealed class ConnectionController
         {
             await HandleDeviceGone();
         }
-        catch (APIException e) when (e.MeansAccessExpired && TunnelService.Status != TunnelStatus.Disconnected)
+        catch (APIException e) when (e.MeansAccessExpired && TunnelService.Status != VpnStatus.Stopped)
         {
             await TunnelService.Stop("试用结束或付费到期");
             ErrorMessage = L.Get("error_plan_ended");

@@ -13,8 +13,8 @@ using Sylavia.Tunnel;
 namespace Sylavia.Service;
 
 /// <summary>
-/// Commands go over one pipe, one at a time. A reply is matched only by the single pendingReply
-/// slot, not by an id.
+/// Commands go over one pipe, one at a time, each numbered with a new id. A reply fills the single
+/// pendingReply slot only when it carries the id of the command waiting there.
 /// </summary>
 public sealed class ServiceClient
 {
@@ -24,6 +24,7 @@ public sealed class ServiceClient
     private NamedPipeClientStream? pipe;
     private StreamWriter? writer;
     private TaskCompletionSource<JsonNode>? pendingReply;
+    private int lastId;
     private ServiceHandle? current;
 
     public async Task<bool> TryConnect()
@@ -62,11 +63,11 @@ public sealed class ServiceClient
             while (await reader.ReadLineAsync() is { } line)
             {
                 var message = JsonNode.Parse(line);
-                // Messages of unknown type are ignored. A reply with no pending request is
-                // dropped.
+                // Messages of unknown type are ignored. A reply with no pending request, or a late
+                // one to a command that already timed out, is dropped.
                 switch (message?["type"]?.GetValue<string>())
                 {
-                    case "reply":
+                    case "reply" when message["id"]?.GetValue<int>() == lastId:
                         pendingReply?.TrySetResult(message);
                         break;
                     case "exited":
@@ -101,6 +102,7 @@ public sealed class ServiceClient
             // Continuations run off the read loop, so a caller's work cannot stall reading.
             var reply = new TaskCompletionSource<JsonNode>(TaskCreationOptions.RunContinuationsAsynchronously);
             pendingReply = reply;
+            command["id"] = ++lastId;
             await writer.WriteLineAsync(command.ToJsonString());
             if (await Task.WhenAny(reply.Task, Task.Delay(timeout)) != reply.Task)
                 throw new TimeoutException("后台服务没有回应");

@@ -186,6 +186,8 @@ public sealed class ServiceServer
                     reply = new JsonObject { ["ok"] = false, ["error"] = exception.Message };
                 }
 
+                // The client takes only messages marked as replies, and matches them by id.
+                reply["type"] = "reply";
                 reply["id"] = id;
                 await Write(reply);
             }

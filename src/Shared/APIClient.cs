@@ -541,6 +541,12 @@ public static partial class APIClient
     {
         private int status;
 
+        public RequestFailedException(int status, string body) : base($"HTTP {status}")
+        {
+            this.status = status;
+            Body = body;
+        }
+
         public string Body { get; }
         public override int? StatusCode => status;
         /// <summary>

@@ -137,12 +137,12 @@ public static class TunnelService
 
         var handle = await CoreHost.Start(new CoreStartRequest(
             Nodes: nodes.ToList(),
-            DomainRoutingEnabled: SharedSettings.DomainRoutingEnabled,
-            ForcedProtocol: SharedSettings.ProtocolMode == "auto" ? null : SharedSettings.ProtocolMode,
+            DomainRouting: SharedSettings.DomainRoutingEnabled,
+            OnlyProtocol: SharedSettings.ProtocolMode == "auto" ? null : SharedSettings.ProtocolMode,
             SharedSettings.SingBoxLogEnabled,
-            SelfProcessName: Path.GetFileName(Environment.ProcessPath),
+            AppProcessName: Path.GetFileName(Environment.ProcessPath),
             ApiHosts: ApiHostsForDns(),
-            EdgeIPs: edgeIps,
+            CdnEdgeIps: edgeIps,
             ClashApi: clashApi,
             ApiProxy: apiProxy));
         // The handler is hooked before the proxy is activated. This catches a core that dies right

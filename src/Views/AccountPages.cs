@@ -87,9 +87,9 @@ public static class AccountPages
                     () => shell.Push(ChangePassword(shell)))
             ),
             UI.Group(
-                UI.Row(L.Get("sign_out"), isDestructive: true, isFirst: false,
+                UI.Row(L.Get("sign_out"), destructive: true,
                     enabled: !shell.Connection.IsBusy,
-                    action: async () =>
+                    onClick: async () =>
                     {
                         // Only index 0, the sign-out button, proceeds. Cancel or any other result
                         // does nothing.
@@ -98,8 +98,8 @@ public static class AccountPages
                             await shell.Connection.Logout(shell.Auth);
                     })),
             UI.Section(null, L.Get("delete_account_footer"), null,
-                UI.Row(L.Get("delete_account"), isDestructive: true,
-                    action: () => shell.Push(DeleteAccount(shell))))
+                UI.Row(L.Get("delete_account"), destructive: true,
+                    onClick: () => shell.Push(DeleteAccount(shell))))
         );
     }
 
@@ -260,8 +260,8 @@ public static class AccountPages
                 Children = { newPassword, confirm, UI.Also(footer, f => f.Margin = new Thickness(4, 0)) }
             },
             error,
-            UI.Group(UI.Row(L.Get("sign_out"), isDestructive: true, isFirst: true,
-                action: () => shell.Connection.Logout(shell.Auth)))
+            UI.Group(UI.Row(L.Get("sign_out"), destructive: true,
+                onClick: () => shell.Connection.Logout(shell.Auth)))
         );
     }
 
@@ -281,9 +281,9 @@ public static class AccountPages
             deleteRow = busy
                 ? new ProgressBar { IsIndeterminate = true, Margin = new Thickness(16, 18),
                                     HorizontalAlignment = HorizontalAlignment.Stretch }
-                : UI.Row(L.Get("delete_account"), isFirst: true, isDestructive: true,
+                : UI.Row(L.Get("delete_account"), destructive: true,
                     enabled: !string.IsNullOrEmpty(password.Text),
-                    action: () => _ = DeletePromptAsync());
+                    onClick: () => _ = DeletePromptAsync());
             rowHolder.Content = UI.Group(deleteRow);
         }
 

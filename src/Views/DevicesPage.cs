@@ -77,7 +77,7 @@ public sealed class DevicesPage : UserControl
                     });
 
                 var info = new StackPanel { Spacing = 2, Children = { name } };
-                var added = AccountPages.FormatIsoDate(device.CreatedAt, full: true);
+                var added = AccountPages.FormatIsoDate(device.CreatedAt, withTime: true);
                 if (added != null) info.Children.Add(UI.Secondary(L.Format("device_added", added), 12));
 
                 // Only the row being removed swaps its link for a spinner, so that row can't be

@@ -35,7 +35,7 @@ public sealed class ForgotPasswordPage : UserControl
     public ForgotPasswordPage(Shell shell, string? initialEmail)
     {
         this.shell = shell;
-        email = UI.Field(L.Get("email"), initialValue: initialEmail, onSubmit: () => SendCode());
+        email = UI.Field(L.Get("email"), text: initialEmail ?? "", onEnter: () => SendCode());
 
         code.TextChanged += (_, _) =>
         {
@@ -66,6 +66,11 @@ public sealed class ForgotPasswordPage : UserControl
 
     void Render()
     {
+        // The shared fields and the error line are reused between renders, so take them out of
+        // the page being replaced before the new one starts using them.
+        foreach (Control field in (Control[])[email, code, newPassword, confirmPassword, error])
+            if (field.Parent is Avalonia.Controls.Panel parent) parent.Children.Remove(field);
+
         var children = new System.Collections.Generic.List<Control>();
         if (!codeStep)
         {
@@ -108,11 +113,6 @@ public sealed class ForgotPasswordPage : UserControl
             resend.HorizontalAlignment = HorizontalAlignment.Center;
             children.Add(resend);
         }
-
-        // The shared fields are reused between renders, so take them out of the
-        // page being replaced before the new one starts using them.
-        foreach (TextBox field in (TextBox[])[email, code, newPassword, confirmPassword])
-            if (field.Parent is Avalonia.Controls.Panel parent) parent.Children.Remove(field);
 
         Content = UI.Page(L.Get("forgot_password_title"), shell.Pop, null, children.ToArray());
     }

@@ -28,7 +28,12 @@ public static class SettingsPages
             L.Get("connection_mode"),
             null, null,
             UI.Row(L.Get("smart_routing"), null, null, false, true, false, true,
-                () => shell.Push(RoutingInfo(shell)), null)));
+                () => shell.Push(RoutingInfo(shell)), null)),
+        // Debug builds only; an empty placeholder keeps the page's list the same otherwise.
+        BuildChannel.ShowsDebugTools
+            ? UI.Group(UI.Row(L.Get("debug_tools"), chevron: true,
+                onClick: () => new DebugWindow(() => shell.Connection.Device).Show()))
+            : new Panel());
 
     /// <summary>
     /// Passes shell.Pop as the back action, so this page should be opened with shell.Push, as the
