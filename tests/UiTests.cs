@@ -108,6 +108,32 @@ public class UiTests
     }
 
     [AvaloniaFact]
+    public async Task ForgottenPasswordIsResetThroughTheFormAndPrefillsTheSignIn()
+    {
+        await using var server = await StandIn.Start();
+        var window = Open();
+
+        Click(window, L.Get("tab_account"));
+        Type(window, L.Get("email"), "demo@sylavia.example");
+        Click(window, L.Get("forgot_password"));
+        Click(window, L.Get("send_code"));
+        await Until(() => Shows(window, L.Get("reset_password")));
+
+        Type(window, L.Get("six_digit_code"), server.Store.PendingResetCode("demo@sylavia.example")!);
+        Type(window, L.Get("new_password_hint"), "newpass123");
+        Type(window, L.Get("confirm_new_password"), "newpass123");
+        Click(window, L.Get("reset_password"));
+        await Until(() => Shows(window, L.Get("sign_in_with_new_password")));
+        Click(window, L.Get("ok"));
+
+        await Until(() => window.GetLogicalDescendants().OfType<TextBox>()
+            .Any(t => t.Watermark == L.Get("email") && t.Text == "demo@sylavia.example" && t.IsEffectivelyVisible));
+        Type(window, L.Get("password"), "newpass123");
+        Click(window, L.Get("sign_in"));
+        await Until(() => Shows(window, L.Get("sign_out")));
+    }
+
+    [AvaloniaFact]
     public async Task RequiredUpdateReplacesTheTabs()
     {
         await using var server = await StandIn.Start(s => s["minimumBuild"] = "9.0.0");

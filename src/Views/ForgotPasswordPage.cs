@@ -28,6 +28,7 @@ public sealed class ForgotPasswordPage : UserControl
     readonly TextBlock error = UI.Also(UI.ErrorText(""), t => t.IsVisible = false);
     readonly DispatcherTimer resendTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 
+    Button? resend;
     bool codeStep;
     bool submitting;
     int resendRemaining;
@@ -50,9 +51,13 @@ public sealed class ForgotPasswordPage : UserControl
         {
             // Counts down once a second. From 60, the resend link stays disabled for 60 ticks.
             if (--resendRemaining <= 0) resendTimer.Stop();
-            Render();
+            // Only the link changes: a whole render would take the focus from the field being
+            // typed in.
+            if (resend is null) return;
+            ((TextBlock)resend.Content!).Text = resendRemaining > 0 ? L.Format("resend_in", resendRemaining) : L.Get("resend_code");
+            resend.IsEnabled = resendRemaining == 0 && !submitting;
         };
-        // Stops the ticks from re-rendering a page that is no longer shown.
+        // Stops the ticks from updating a page that is no longer shown.
         DetachedFromVisualTree += (_, _) => resendTimer.Stop();
 
         Render();
@@ -105,7 +110,7 @@ public sealed class ForgotPasswordPage : UserControl
 
         if (codeStep)
         {
-            var resend = UI.LinkButton(
+            resend = UI.LinkButton(
                 resendRemaining > 0 ? L.Format("resend_in", resendRemaining) : L.Get("resend_code"),
                 () => SendCode());
             // Resend only becomes clickable when the countdown is over and no request is running.

@@ -42,13 +42,15 @@ public sealed class Shell : UserControl
     private SignInPage? signIn;
 
     /// <summary>Kept across rebuilds, so the user's location is looked up once, not on every change.</summary>
-    private NodeMapCard map = new();
+    private NodeMapCard map;
     private bool mapShowsUser;
 
     public Shell()
     {
         Access = new AccessController(this);
         ApplyAppearance(Appearance.Selected);
+        // Made after the appearance is applied: the card reads its colours when it is made.
+        map = new NodeMapCard();
 
         var main = new DockPanel();
         DockPanel.SetDock(tabBar, Dock.Bottom);
@@ -59,8 +61,13 @@ public sealed class Shell : UserControl
         // Any of these can fire off the UI thread (the tunnel's loops, a refresh that ended the
         // session), so the rebuild is posted.
         Auth.Changed += PostRebuild;
-        // Signing in lands on the account page, whose plan is read on entry; signing out clears it.
-        Auth.Changed += () => Dispatcher.UIThread.Post(() => _ = Access.Refresh());
+        // Signing in lands on the account page, whose plan is read on entry. Signing out (or a
+        // deleted account) leaves the account's pages and clears the plan, which rebuilds.
+        Auth.Changed += () => Dispatcher.UIThread.Post(() =>
+        {
+            if (Auth.User is null) pushed.Clear();
+            _ = Access.Refresh();
+        });
         Connection.Changed += PostRebuild;
         Access.Changed += PostRebuild;
         TunnelService.StatusChanged += PostRebuild;
@@ -270,7 +277,6 @@ public sealed class Shell : UserControl
     {
         Appearance.Selected = appearance;
         ApplyAppearance(appearance);
-        // The card reads its colours when it is made.
         map = new NodeMapCard();
         mapShowsUser = false;
         signIn = null;
