@@ -124,7 +124,13 @@ public class App : Application
         // disconnect.
         var active = status is VpnStatus.Connecting or VpnStatus.Connected;
 
-        tray.ToolTipText = "SylaviaVPN · " + L.Get(HomePage.PhaseKey(status));
+        tray.ToolTipText = "SylaviaVPN · " + L.Get(status switch
+        {
+            VpnStatus.Connected => "phase_connected",
+            VpnStatus.Connecting => "phase_connecting",
+            VpnStatus.Stopping => "phase_disconnecting",
+            _ => "phase_disconnected",
+        });
         openItem.Header = L.Get("tray_open");
         powerItem.Header = L.Get(active ? "disconnect_vpn" : "connect_vpn");
         // The toggle is greyed out while connecting or stopping, and clickable only in a settled

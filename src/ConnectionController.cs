@@ -41,6 +41,7 @@ public sealed class ConnectionController
 
         IsBusy = true;
         ErrorMessage = null;
+        NoticeMessage = null;
         // Clear both flags first, so the UI does not keep showing the delete-device or trial
         // prompt from an earlier failure.
         DeviceLimitReached = false;
@@ -126,6 +127,7 @@ public sealed class ConnectionController
     public void ClearMessagesForLanguageChange()
     {
         ErrorMessage = null;
+        NoticeMessage = null;
         TunnelService.ClearLastError();
     }
 

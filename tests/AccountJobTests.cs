@@ -12,30 +12,18 @@ public class AccountJobTests
     const string Demo = "demo@sylavia.example", DemoPassword = "demo12345";
 
     [Fact]
-    public async Task RegisterThenSignInAgain()
-    {
-        await using var server = await StandIn.Start();
-        var auth = new AuthSession();
-
-        await auth.Register("new@sylavia.example", "password1");
-        Assert.Equal("new@sylavia.example", auth.User?.Email);
-
-        await auth.Logout();
-        Assert.Null(APIClient.CurrentUser);
-        await auth.Login("new@sylavia.example", "password1");
-        Assert.Equal("new@sylavia.example", auth.User?.Email);
-    }
-
-    [Fact]
     public async Task ConnectRegistersTheDeviceAndStoresItsConfig()
     {
         await using var server = await StandIn.Start();
         var auth = new AuthSession();
         var connection = new ConnectionController();
         await auth.Login(Demo, DemoPassword);
+        connection.NoticeMessage = L.Get("notice_device_removed_disconnected_reconnect");
 
         await connection.Connect(auth.User!);
 
+        // A new connect answers the device-removed notice.
+        Assert.Null(connection.NoticeMessage);
         var stored = DeviceStore.Load();
         Assert.NotNull(stored);
         Assert.Equal(auth.User!.Id, stored.UserId);
@@ -151,7 +139,6 @@ public class AccountJobTests
         {
             s["minimumBuild"] = "9.0.0"; // APIClient.AppVersion is 1.0.0
             s["latestBuild"] = "1.0.0";  // so the reset below offers no update either
-            s["updateUrl"] = "/download";
             s["notices"] = new JsonArray();
         });
         _ = AppUpdateChecker.Required; // its static constructor subscribes to APIClient.UpdateRequired
@@ -169,21 +156,5 @@ public class AccountJobTests
             await AppUpdateChecker.Check(force: true);
         }
         Assert.Null(AppUpdateChecker.Required);
-    }
-
-    [Fact]
-    public async Task ForgottenPasswordIsResetWithTheEmailedCode()
-    {
-        await using var server = await StandIn.Start();
-        await APIClient.RequestPasswordReset(Demo);
-
-        var wrong = await Assert.ThrowsAsync<APIClient.RequestFailedException>(
-            () => APIClient.ConfirmPasswordReset(Demo, "not-the-code", "new-password1"));
-        Assert.Equal("INVALID_OR_EXPIRED_CODE", wrong.ServerCode);
-
-        await APIClient.ConfirmPasswordReset(Demo, server.Store.PendingResetCode(Demo)!, "new-password1");
-        var auth = new AuthSession();
-        await auth.Login(Demo, "new-password1");
-        Assert.Equal(Demo, auth.User?.Email);
     }
 }

@@ -1,9 +1,12 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using Sylavia.Shared;
+using Sylavia.Tunnel;
 using Sylavia.Views;
 using Xunit;
 
@@ -32,8 +35,12 @@ public class UiTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    static void Type(Window window, string watermark, string text) =>
+    static void Type(Window window, string watermark, string text)
+    {
         window.GetLogicalDescendants().OfType<TextBox>().First(t => t.Watermark == watermark && t.IsEffectivelyVisible).Text = text;
+        // TextChanged, which enables a page's Save, is raised from the dispatcher.
+        Dispatcher.UIThread.RunJobs();
+    }
 
     static async Task Until(Func<bool> condition)
     {
@@ -105,6 +112,12 @@ public class UiTests
         // The core can't start on this OS, and the home tab says why.
         var shell = (Shell)window.Content!;
         await Until(() => shell.Connection.ErrorMessage is { } error && Shows(window, error));
+
+        // What the tunnel itself last reported shows too, as when the core exits on its own.
+        shell.Connection.ErrorMessage = null;
+        shell.Rebuild();
+        Assert.True(Shows(window, TunnelService.LastError!));
+        TunnelService.ClearLastError();
     }
 
     [AvaloniaFact]
@@ -119,9 +132,14 @@ public class UiTests
         Click(window, L.Get("send_code"));
         await Until(() => Shows(window, L.Get("reset_password")));
 
-        Type(window, L.Get("six_digit_code"), server.Store.PendingResetCode("demo@sylavia.example")!);
+        var code = server.Store.PendingResetCode("demo@sylavia.example")!;
+        Type(window, L.Get("six_digit_code"), code == "000000" ? "111111" : "000000");
         Type(window, L.Get("new_password_hint"), "newpass123");
         Type(window, L.Get("confirm_new_password"), "newpass123");
+        Click(window, L.Get("reset_password"));
+        await Until(() => Shows(window, L.Get("code_invalid")));
+
+        Type(window, L.Get("six_digit_code"), code);
         Click(window, L.Get("reset_password"));
         await Until(() => Shows(window, L.Get("sign_in_with_new_password")));
         Click(window, L.Get("ok"));
@@ -186,5 +204,143 @@ public class UiTests
         foreach (var key in new[] { "tab_home", "tab_account", "tab_support", "tab_settings" })
             Assert.True(Shows(window, L.Get(key)));
         Assert.False(Shows(window, "Settings"));
+    }
+
+    [AvaloniaFact]
+    public async Task ChangingThePasswordRefusesAWrongOneThenSaves()
+    {
+        await using var server = await StandIn.Start();
+        var window = Open();
+        await SignIn(window, "demo@sylavia.example", "demo12345");
+        Click(window, L.Get("change_password"));
+
+        Type(window, L.Get("current_password"), "wrong-password");
+        Type(window, L.Get("new_password"), "newpass123");
+        Type(window, L.Get("confirm_new_password"), "newpass123");
+        Click(window, L.Get("save"));
+        await Until(() => Shows(window, L.Get("error_invalid_password")));
+
+        Type(window, L.Get("current_password"), "demo12345");
+        Click(window, L.Get("save"));
+        await Until(() => Shows(window, L.Get("password_changed_title")));
+        Click(window, L.Get("ok"));
+        Assert.True(Shows(window, L.Get("sign_out")));
+        await new AuthSession().Login("demo@sylavia.example", "newpass123");
+    }
+
+    [AvaloniaFact]
+    public async Task TemporaryPasswordMustBeReplacedBeforeTheTabs()
+    {
+        await using var server = await StandIn.Start();
+        var window = Open();
+
+        await SignIn(window, "temp@sylavia.example", "temp12345");
+        await Until(() => Shows(window, L.Get("set_new_password_title")));
+        Assert.False(Shows(window, L.Get("tab_home")));
+
+        Type(window, L.Get("new_password"), "newpass123");
+        Type(window, L.Get("confirm_new_password"), "newpass123");
+        Click(window, L.Get("save"));
+        await Until(() => Shows(window, L.Get("tab_home")) && Shows(window, L.Get("delete_account")));
+        Assert.False(Shows(window, L.Get("set_new_password_title")));
+    }
+
+    static async Task<(MainWindow, Shell)> SignedInAndConnected()
+    {
+        var window = Open();
+        await SignIn(window, "demo@sylavia.example", "demo12345");
+        var shell = (Shell)window.Content!;
+        await shell.Connection.Connect(shell.Auth.User!);
+        TunnelService.ClearLastError();
+        Assert.NotNull(DeviceStore.Load());
+        return (window, shell);
+    }
+
+    [AvaloniaFact]
+    public async Task RemovingAnotherDeviceKeepsThisComputer()
+    {
+        await using var server = await StandIn.Start();
+        var (window, _) = await SignedInAndConnected();
+        await APIClient.RegisterDevice("Other computer", null);
+
+        Click(window, L.Get("devices"));
+        await Until(() => Shows(window, "Other computer"));
+        Click(window, L.Get("remove")); // the last row's
+        Assert.True(Shows(window, L.Format("remove_device_confirm", "Other computer")));
+        Click(window, L.Get("remove")); // the alert's
+        await Until(() => !Shows(window, "Other computer"));
+
+        Assert.Equal(DeviceStore.Load()!.DeviceId, Assert.Single((await APIClient.ListDevices()).Devices).Id);
+    }
+
+    [AvaloniaFact]
+    public async Task SigningOutDeletesThisDeviceAndShowsTheForm()
+    {
+        await using var server = await StandIn.Start();
+        var (window, shell) = await SignedInAndConnected();
+        var accountId = shell.Auth.User!.Id;
+
+        Click(window, L.Get("sign_out"));
+        Click(window, L.Get("sign_out")); // the alert's
+        await Until(() => Shows(window, L.Get("forgot_password")));
+
+        Assert.Null(DeviceStore.Load());
+        Assert.Empty(server.Store.ListDevices(accountId).Devices);
+    }
+
+    [AvaloniaFact]
+    public async Task AppearanceIsAppliedAndStored()
+    {
+        await using var server = await StandIn.Start();
+        var window = Open();
+        Click(window, L.Get("tab_settings"));
+
+        Click(window, Appearance.Title(AppAppearance.Dark));
+        Assert.Equal(ThemeVariant.Dark, Application.Current!.RequestedThemeVariant);
+        Assert.Same(Brand.Dark, Brand.Current);
+        Assert.Equal("Dark", SharedSettings.Appearance);
+
+        Click(window, Appearance.Title(AppAppearance.System));
+        Assert.Equal(ThemeVariant.Default, Application.Current.RequestedThemeVariant);
+        Assert.Equal(AppAppearance.System, Appearance.Selected);
+    }
+
+    [AvaloniaFact]
+    public async Task UpdatePutOffIsNotOfferedAgain()
+    {
+        await using var server = await StandIn.Start(); // latestBuild 1.1.0
+        var window = Open();
+        await AppUpdateChecker.Check(force: true);
+        var offer = L.Format("update_available", "1.1.0");
+        await Until(() => Shows(window, offer));
+
+        Click(window, L.Get("update_later"));
+        Assert.False(Shows(window, offer));
+        Assert.Equal("1.1.0", SharedSettings.UpdatePromptedBuild);
+        await AppUpdateChecker.Check(force: true);
+        Assert.Null(AppUpdateChecker.Available);
+    }
+
+    [AvaloniaFact]
+    public async Task PaidPlansShowTheirDatesAndAPendingPurchaseIsTakenUp()
+    {
+        await using var server = await StandIn.Start();
+        var window = Open();
+        await SignIn(window, "demo@sylavia.example", "demo12345");
+        await Until(() => Shows(window, L.Get("plan_trial")));
+
+        // Paid in the browser while the app waited.
+        SharedSettings.PurchaseStartedAt = DateTimeOffset.UtcNow;
+        var until = DateTimeOffset.UtcNow.AddDays(30);
+        var date = AccountPages.FormatIsoDate(until.ToString("O"))!;
+        server.Store.MarkPaid("demo@sylavia.example", until, webSubscription: true);
+        window.Activate();
+        await Until(() => Shows(window, L.Format("plan_renews_on", date)) && Shows(window, L.Get("plan_manage_subscription")));
+        Assert.Null(SharedSettings.PurchaseStartedAt);
+
+        server.Store.MarkPaid("demo@sylavia.example", until);
+        Click(window, L.Get("tab_account"));
+        await Until(() => Shows(window, L.Format("plan_ends_on", date)));
+        Assert.False(Shows(window, L.Get("plan_manage_subscription")));
     }
 }

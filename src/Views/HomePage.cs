@@ -27,15 +27,6 @@ public static class HomePage
             : nodes[0];
     }
 
-    /// <summary>The string key naming the tunnel's phase, here and in the tray.</summary>
-    public static string PhaseKey(VpnStatus status) => status switch
-    {
-        VpnStatus.Connected => "phase_connected",
-        VpnStatus.Connecting => "phase_connecting",
-        VpnStatus.Stopping => "phase_disconnecting",
-        _ => "phase_disconnected",
-    };
-
     public static Control Build(Shell shell, NodeMapCard map)
     {
         var connection = shell.Connection;
@@ -76,8 +67,13 @@ public static class HomePage
         }
 
         items.Add(new Border { Height = 220, Child = map });
-        items.Add(UI.Text(L.Get(PhaseKey(status)), 17, FontWeight.SemiBold)
-            .Also(t => t.HorizontalAlignment = HorizontalAlignment.Center));
+        items.Add(UI.Text(L.Get(status switch
+        {
+            VpnStatus.Connected => "phase_connected",
+            VpnStatus.Connecting => "phase_connecting",
+            VpnStatus.Stopping => "phase_disconnecting",
+            _ => "phase_disconnected",
+        }), 17, FontWeight.SemiBold).Also(t => t.HorizontalAlignment = HorizontalAlignment.Center));
 
         var button = UI.PrimaryButton(L.Get(status == VpnStatus.Connected ? "disconnect_vpn" : "connect_vpn"), () =>
         {
@@ -90,10 +86,12 @@ public static class HomePage
         button.IsEnabled = !connection.IsBusy && status is VpnStatus.Stopped or VpnStatus.Connected;
         items.Add(button);
 
-        if (connection.ErrorMessage is not null || connection.NoticeMessage is not null)
+        // Why the tunnel stopped on its own (the core exited) is known only to the tunnel.
+        var error = connection.ErrorMessage ?? TunnelService.LastError;
+        if (error is not null || connection.NoticeMessage is not null)
         {
             var messages = new StackPanel { Spacing = 4 };
-            if (connection.ErrorMessage is { } text) messages.Children.Add(UI.ErrorText(text));
+            if (error is not null) messages.Children.Add(UI.ErrorText(error));
             if (connection.NoticeMessage is { } noticeText) messages.Children.Add(UI.Secondary(noticeText));
             items.Add(messages);
         }

@@ -41,6 +41,9 @@ public sealed class Shell : UserControl
     /// <summary>Kept while signed out, so a rebuild doesn't wipe what is being typed.</summary>
     private SignInPage? signIn;
 
+    /// <summary>Kept while the temporary password is being replaced, for the same reason.</summary>
+    private Control? temporaryPassword;
+
     /// <summary>Kept across rebuilds, so the user's location is looked up once, not on every change.</summary>
     private NodeMapCard map;
     private bool mapShowsUser;
@@ -136,6 +139,14 @@ public sealed class Shell : UserControl
             content.Content = UpdateRequiredPage(required);
             return;
         }
+        // A temporary password is replaced before anything else; sign-out is the page's only way off.
+        if (Auth.MustChangePassword)
+        {
+            tabBar.IsVisible = false;
+            content.Content = temporaryPassword ??= AccountPages.TemporaryPassword(this);
+            return;
+        }
+        temporaryPassword = null;
         tabBar.IsVisible = true;
         tabBar.Child = TabBar();
         content.Content = pushed.Count > 0 ? pushed[^1] : TabPage();
@@ -155,8 +166,6 @@ public sealed class Shell : UserControl
                     PrefillEmail = null;
                 }
                 return signIn;
-            case Tab.Account when Auth.MustChangePassword:
-                return AccountPages.TemporaryPassword(this);
             case Tab.Account:
                 return AccountPages.Account(this, Auth.User!, Access.Current);
             case Tab.Support:

@@ -17,7 +17,8 @@ public sealed record UserRef(string Id, string Email);
 public sealed record AuthResult(UserRef User, string AccessToken, string RefreshToken, bool MustChangePassword);
 public sealed record TokenPair(string AccessToken, string RefreshToken);
 public sealed record AccessView(string State, bool CanConnect, string? PaidUntil = null,
-    string? TrialStartedAt = null, string? TrialEndsAt = null);
+    string? TrialStartedAt = null, string? TrialEndsAt = null, string? PassEndsAt = null, SubscriptionView? Subscription = null);
+public sealed record SubscriptionView(string ProductId, string Status, string Store, string PeriodEnd, bool WillRenew);
 public sealed record MeUser(string Id, string Email, string CreatedAt, int DeviceLimit, bool MustChangePassword);
 public sealed record MeResult(MeUser User, AccessView Access);
 public sealed record DeviceItem(string Id, string Name, string CreatedAt);
@@ -37,6 +38,7 @@ public sealed class Store
         public required DateTimeOffset CreatedAt;
         public DateTimeOffset? TrialStartedAt; // null: this email had its trial before
         public DateTimeOffset? PaidUntil;
+        public bool WebSubscription; // paid by a renewing web subscription rather than a pass
         public bool MustChangePassword;
     }
 
@@ -83,10 +85,16 @@ public sealed class Store
 
     // ---------------------------------------------------------------- test hooks
 
-    /// <summary>Billing stand-in, for tests only: the account counts as paid until the given time.</summary>
-    public void MarkPaid(string email, DateTimeOffset until)
+    /// <summary>Billing stand-in, for tests only: the account counts as paid until the given time, by a pass
+    /// that ends then, or by a web subscription whose period ends then and renews.</summary>
+    public void MarkPaid(string email, DateTimeOffset until, bool webSubscription = false)
     {
-        lock (gate) { AccountByEmail(email).PaidUntil = until; }
+        lock (gate)
+        {
+            var account = AccountByEmail(email);
+            account.PaidUntil = until;
+            account.WebSubscription = webSubscription;
+        }
     }
 
     /// <summary>For tests: the live password-reset code for an email (also printed to the console), or null.</summary>
@@ -361,7 +369,13 @@ public sealed class Store
     private static AccessView AccessOf(Account a, Settings settings)
     {
         var now = DateTimeOffset.UtcNow;
-        if (a.PaidUntil is { } paidUntil && paidUntil > now) { return new AccessView("paid", true, PaidUntil: Iso(paidUntil)); }
+        if (a.PaidUntil is { } paidUntil && paidUntil > now)
+        {
+            return a.WebSubscription
+                ? new AccessView("paid", true, PaidUntil: Iso(paidUntil),
+                    Subscription: new SubscriptionView("web-monthly", "active", "web", Iso(paidUntil), WillRenew: true))
+                : new AccessView("paid", true, PaidUntil: Iso(paidUntil), PassEndsAt: Iso(paidUntil));
+        }
         if (a.TrialStartedAt is { } start && start.AddDays(settings.TrialDays) is var end && end > now)
         {
             return new AccessView("trial", true, TrialStartedAt: Iso(start), TrialEndsAt: Iso(end));
