@@ -177,9 +177,9 @@ public sealed class ConnectionController
                     throw new NotAuthenticatedException();
                 }
             }
-            catch
+            catch (Exception e) when (e is not NotAuthenticatedException and not APIException { StatusCode: < 500 })
             {
-                // 网络问题：沿用上一份配置先连着
+                // 网络问题或服务器故障：沿用上一份配置先连着。会话结束、账号停用这类回答交给 Connect 显示。
                 Device = stored;
                 return;
             }

@@ -303,6 +303,11 @@ public class UiTests
         Click(window, Appearance.Title(AppAppearance.System));
         Assert.Equal(ThemeVariant.Default, Application.Current.RequestedThemeVariant);
         Assert.Equal(AppAppearance.System, Appearance.Selected);
+
+        // A choice made while the file can't be read (held by the service) leaves the others there.
+        using (File.Open(Path.Combine(FilePath.SharedDirectory, "settings.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Click(window, Appearance.Title(AppAppearance.Light));
+        Assert.Equal(server.BaseUrl, SharedSettings.ApiBaseUrl);
     }
 
     [AvaloniaFact]

@@ -25,6 +25,8 @@ public sealed class ServiceServer
     private readonly object coreLock = new();
     private CoreProcess? core;
     private StreamWriter? writer;
+    // A reply from Serve and an exit notice from the core's handler can be written at once.
+    private readonly SemaphoreSlim writeLock = new(1, 1);
 
     /// <summary>
     ///     一次处理一个客户端：界面退出就断开接着等下一个。
@@ -206,6 +208,7 @@ public sealed class ServiceServer
         var snapshot = writer;
         if (snapshot is null) return;
 
+        await writeLock.WaitAsync();
         try
         {
             await snapshot.WriteLineAsync(message.ToJsonString(ApiJson.Options));
@@ -213,6 +216,10 @@ public sealed class ServiceServer
         catch
         {
             // 管道已断开就不往下做 —— 断开本身会让 Serve 退出。
+        }
+        finally
+        {
+            writeLock.Release();
         }
     }
 

@@ -67,8 +67,8 @@ public static partial class APIClient
         {
             lock (SessionLock)
             {
-                // Clearing sits outside the try, so an I/O failure while deleting propagates,
-                // while a failed write is only logged.
+                // Clearing sits outside the try, so an I/O failure while deleting propagates; a
+                // failed write is logged and propagates too, so the caller does not take it for success.
                 if (value is null) { File.Delete(SessionFile); return; }
                 try
                 {
@@ -76,7 +76,7 @@ public static partial class APIClient
                     if (OperatingSystem.IsWindows()) { data = ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser); }
                     FilePath.AtomicWrite(SessionFile, data);
                 }
-                catch (Exception e) { TunnelEventLog.Write("登录态写入失败: " + e.Message); }
+                catch (Exception e) { TunnelEventLog.Write("登录态写入失败: " + e.Message); throw; }
             }
         }
     }

@@ -146,16 +146,17 @@ namespace Sylavia.Shared
         /// <summary>
         /// Read-modify-write under the lock, so two setters in this process cannot drop each
         /// other's keys. Lock is reentrant, so the nested lock in Load is fine. A null value
-        /// removes the key, which makes the getter fall back to its default.
+        /// removes the key, which makes the getter fall back to its default. A file that is there but
+        /// can't be read is not written over, since only this one key would be kept.
         /// </summary>
         private static void Set(string key, JsonNode? value)
         {
             lock (Lock)
             {
-                var root = Load();
-                if (value is null) root.Remove(key); else root[key] = value;
                 try
                 {
+                    var root = Load(forWrite: true);
+                    if (value is null) root.Remove(key); else root[key] = value;
                     FilePath.AtomicWrite(FilePathName, Encoding.UTF8.GetBytes(root.ToJsonString()));
                 }
                 catch (Exception ex)
@@ -165,8 +166,8 @@ namespace Sylavia.Shared
             }
         }
 
-        // 读失败一律视作空设置。
-        private static JsonObject Load()
+        // 读失败一律视作空设置；写之前读不到已有的文件则抛出（坏掉的 JSON 仍视作空设置，由这次写替换）。
+        private static JsonObject Load(bool forWrite = false)
         {
             lock (Lock)
             {
@@ -176,6 +177,7 @@ namespace Sylavia.Shared
                 }
                 catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
                 {
+                    if (forWrite && ex is not JsonException && File.Exists(FilePathName)) throw;
                     return new JsonObject();
                 }
             }

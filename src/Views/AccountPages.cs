@@ -311,8 +311,8 @@ public static class AccountPages
         }
 
         // Each keystroke rebuilds the row, so its enabled state follows whether the password is
-        // empty.
-        password.TextChanged += (_, _) => SetBusy(false);
+        // empty. While a delete is running the progress bar stays.
+        password.TextChanged += (_, _) => { if (deleteRow is not ProgressBar) SetBusy(false); };
         SetBusy(false);
 
         return UI.Page(L.Get("delete_account"), () => shell.Pop(), null,

@@ -84,7 +84,7 @@ public partial class DebugWindow : Window {
 
 		// What this is costing the machine. Refreshed with the rest of the window, so
 		// loading it every few seconds is fine.
-		var self = System.Diagnostics.Process.GetCurrentProcess();
+		using var self = System.Diagnostics.Process.GetCurrentProcess();
 		self.Refresh();
 		// Whole megabytes, truncated: 157,286,400 bytes / 1024 / 1024 = 150 MB.
 		var memory = $"Sylavia    {self.WorkingSet64 / 1024 / 1024} MB";
