@@ -6,7 +6,7 @@ using Sylavia.Tunnel;
 
 namespace Sylavia.Service;
 
-/// <summary>command 发粒子的唯一入口——优先让服务起，服务不在且自己是管理员才自己起。</summary>
+/// <summary>启动 sing-box 的唯一入口——优先让服务起，服务不在且自己是管理员才自己起。</summary>
 public static class CoreHost
 {
     public static async Task<ICoreHandle> Start(CoreStartRequest request)

@@ -5,7 +5,7 @@ using Sylavia.Shared;
 
 namespace Sylavia.Service;
 
-/// <summary>App → 服务：起粒子的整份指令，配置由 BuildConfig 生成。</summary>
+/// <summary>App → 服务：启动 sing-box 的整份指令，配置由 BuildConfig 生成。</summary>
 public sealed record CoreStartRequest(
     List<NodeConfig> Nodes,
     bool DomainRouting,

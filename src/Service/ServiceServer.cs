@@ -95,7 +95,7 @@ public sealed class ServiceServer
         // A single server instance means a second client cannot connect while one is being served,
         // which keeps the one-client-at-a-time rule. Buffer sizes of 0 leave sizing to the system.
         return NamedPipeServerStreamAcl.Create(
-            "SylaviaService", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+            SylaviaWindowsService.Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             0, 0, security, HandleInheritability.None, 0);
     }
 

@@ -16,7 +16,7 @@ public static class TunnelApi
 
     public static bool Available => active is not null;
 
-    /// <summary>起过粒子后的一段时间内优先走隧道（接口多半解析到了被封的直连 IP）。</summary>
+    /// <summary>sing-box 启动后的一段时间内优先走隧道（接口多半解析到了被封的直连 IP）。</summary>
     public static bool Preferred => active is not null && DateTimeOffset.UtcNow < preferUntil;
 
     public static string StatusLabel => active is null ? "tunnel off"
@@ -38,7 +38,7 @@ public static class TunnelApi
         Convert.ToHexString(RandomNumberGenerator.GetBytes(16)),
         Convert.ToHexString(RandomNumberGenerator.GetBytes(16)));
 
-    /// <summary>粒子就绪：起个走本机代理入口的客户端。</summary>
+    /// <summary>sing-box 就绪：起个走本机代理入口的客户端。</summary>
     public static void Activate(SingBoxConfigBuilder.ApiProxyOptions proxy)
     {
         // Cookies are off so no state carries between API calls through the tunnel.
