@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using Sylavia;
 using Sylavia.Shared;
 using static Sylavia.Shared.APIClient;
 using Sylavia.Tunnel;
@@ -120,7 +119,7 @@ public sealed class ConnectionController
     }
 
     public static string FingerprintFor(string machineId) =>
-        Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("sylavia-trial:" + machineId)));
+        Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("sylavia-trial:" + machineId)));
 
     /// 切界面语言时清掉已有的提示——否则已经是旧语言的字符串会继续留在界面上
     /// （切换只影响之后抛出来的错误）。

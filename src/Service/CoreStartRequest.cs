@@ -17,7 +17,7 @@ public sealed record CoreStartRequest(
     SingBoxConfigBuilder.ClashApiOptions ClashApi,
     SingBoxConfigBuilder.ApiProxyOptions? ApiProxy = null)
 {
-    private static readonly System.Collections.Generic.HashSet<string> Protocols = ["vless-reality", "hysteria2", "vless-ws"];
+    private static readonly HashSet<string> Protocols = ["vless-reality", "hysteria2", "vless-ws"];
     private static readonly Regex ProcessNamePattern = new(@"^[A-Za-z0-9_.\-]{1,64}\.exe$");
     private static readonly Regex HostPattern = new(@"^[A-Za-z0-9.\-]{1,253}$");
     private static readonly Regex SecretPattern = new(@"^[0-9A-F]{32}$");

@@ -76,7 +76,7 @@ public sealed class ServiceClient
                 }
             }
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or ObjectDisposedException)
+        catch (Exception ex) when (ex is IOException or JsonException or ObjectDisposedException)
         {
         }
         // Once the pipe ends, a waiting request fails now rather than at its timeout.

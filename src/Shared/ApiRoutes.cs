@@ -249,7 +249,7 @@ public static class ApiRoutes
             var handler = new SocketsHttpHandler { UseProxy = false, UseCookies = false };
             // A non-empty key must parse as an IP address.
             if (key.Length > 0)
-                handler.ConnectCallback = ConnectTo(System.Net.IPAddress.Parse(key));
+                handler.ConnectCallback = ConnectTo(IPAddress.Parse(key));
             // No client timeout: callers bound requests with their own tokens.
             return new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         });

@@ -135,7 +135,7 @@ namespace Sylavia.Shared
             .ToList() ?? new List<string>();
 
         public static void SetList(string key, IEnumerable<string> list) =>
-            Set(key, new JsonArray(list.Select(item => (JsonNode)JsonValue.Create(item)!).ToArray()));
+            Set(key, new JsonArray(list.Select(item => JsonValue.Create(item)).ToArray()));
 
         private static string? GetString(string key) =>
             Load()[key] is JsonValue value && value.TryGetValue<string>(out var s) ? s : null;

@@ -353,7 +353,7 @@ public static class SingBoxConfigBuilder
         ["path"] = Path.Combine(directory, tag + ".srs"),
     };
 
-    private static JsonArray Array(params string[] items) => new(items.Select(i => (JsonNode)JsonValue.Create(i)!).ToArray());
+    private static JsonArray Array(params string[] items) => new(items.Select(i => JsonValue.Create(i)).ToArray());
 
     public sealed class NoUsableNodesException : Exception
     {

@@ -54,14 +54,14 @@ public static class AccountPages
                 Margin = new Thickness(16, 12),
                 Children =
                 {
-                    UI.Text(PlanText.Title(access), 15, FontWeight.Normal, null, true),
+                    UI.Text(PlanText.Title(access), 15),
                     UI.Secondary(PlanText.Detail(access))
                 }
             };
             statusRows.Add(planLabel);
             statusRows.Add(UI.Row(L.Get(access.State == "paid" ? "plan_buy_more" : "plan_get_pass_or_subscribe"), null,
                 "M15.58,16.8L12,14.5L8.42,16.8L9.5,12.68L6.21,10L10.46,9.74L12,5.8L13.54,9.74L17.79,10L14.5,12.68M20,12C20,10.89 20.9,10 22,10V6C22,4.89 21.1,4 20,4H4A2,2 0 0,0 2,6V10C3.11,10 4,10.9 4,12A2,2 0 0,1 2,14V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V14A2,2 0 0,1 20,12Z",
-                false, true, false, true, shell.Buy));
+                chevron: true, onClick: shell.Buy));
             // Manage is offered only for "web" store subscriptions in the active, grace or
             // billing_issue status.
             if (access.Subscription is { Store: "web",
@@ -69,7 +69,7 @@ public static class AccountPages
             {
                 statusRows.Add(UI.Row(L.Get("plan_manage_subscription"), null,
                     "M20,8H4V6H20M20,18H4V12H20M20,4H4C2.89,4 2,4.89 2,6V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V6C22,4.89 21.1,4 20,4Z",
-                    false, true, false, true, shell.Access.OpenManageSubscription));
+                    chevron: true, onClick: shell.Access.OpenManageSubscription));
             }
             planSection = UI.Section(L.Get("plan"), L.Get("plan_buy_hint"), null, statusRows.ToArray());
         }
@@ -79,12 +79,10 @@ public static class AccountPages
             UI.Group(
                 UI.Row(L.Get("devices"), null,
                     "M21,16H3V4H21M21,2H3C1.89,2 1,2.89 1,4V16A2,2 0 0,0 3,18H10V20H8V22H16V20H14V18H21A2,2 0 0,0 23,16V4C23,2.89 22.1,2 21,2Z",
-                    false, true, false, true,
-                    () => shell.Push(new DevicesPage(shell))),
+                    chevron: true, onClick: () => shell.Push(new DevicesPage(shell))),
                 UI.Row(L.Get("change_password"), null,
                     "M7,14A2,2 0 0,1 5,12A2,2 0 0,1 7,10A2,2 0 0,1 9,12A2,2 0 0,1 7,14M12.65,10C11.83,7.67 9.61,6 7,6A6,6 0 0,0 1,12A6,6 0 0,0 7,18C9.61,18 11.83,16.33 12.65,14H17V18H21V14H23V10H12.65Z",
-                    false, true, false, true,
-                    () => shell.Push(ChangePassword(shell)))
+                    chevron: true, onClick: () => shell.Push(ChangePassword(shell)))
             ),
             UI.Group(
                 UI.Row(L.Get("sign_out"), destructive: true,
@@ -131,15 +129,15 @@ public static class AccountPages
             footer.Text = note ?? L.Get("change_password_footer");
             footer.Foreground = note != null ? Brand.ErrorBrush : Brand.Current.SecondaryBrush;
 
-            var new_ = newPassword.Text ?? "";
+            var proposed = newPassword.Text ?? "";
             // Save needs all of these: not busy, a current password, at least 8 characters,
             // matching confirmation, and a new password that differs from the current one. For
             // example, "abcd1234" (8 characters) passes the length rule and "abcd123" (7) does
             // not.
             if (save != null)
                 save.IsEnabled = !busy && !string.IsNullOrEmpty(current.Text)
-                                       && new_.Length >= 8 && new_ == confirm.Text
-                                       && new_ != current.Text;
+                                       && proposed.Length >= 8 && proposed == confirm.Text
+                                       && proposed != current.Text;
         }
 
         async Task SubmitAsync()
@@ -202,21 +200,21 @@ public static class AccountPages
         {
             // The remembered value wins over anything typed. This must match the value sent in
             // SubmitAsync.
-            var current_ = remembered ?? typed.Text ?? "";
+            var currentPassword = remembered ?? typed.Text ?? "";
             string? note = null;
             if (!string.IsNullOrEmpty(confirm.Text) && newPassword.Text != confirm.Text)
                 note = L.Get("passwords_dont_match");
-            else if (!string.IsNullOrEmpty(newPassword.Text) && newPassword.Text == current_)
+            else if (!string.IsNullOrEmpty(newPassword.Text) && newPassword.Text == currentPassword)
                 note = L.Get("error_same_as_temp_password");
 
             footer.Text = note ?? L.Get("at_least_8_characters");
             footer.Foreground = note != null ? Brand.ErrorBrush : Brand.Current.SecondaryBrush;
 
-            var new_ = newPassword.Text ?? "";
+            var proposed = newPassword.Text ?? "";
             if (save != null)
-                save.IsEnabled = !busy && current_.Length > 0
-                                       && new_.Length >= 8 && new_ == confirm.Text
-                                       && new_ != current_;
+                save.IsEnabled = !busy && currentPassword.Length > 0
+                                       && proposed.Length >= 8 && proposed == confirm.Text
+                                       && proposed != currentPassword;
         }
 
         async Task SubmitAsync()
@@ -252,7 +250,7 @@ public static class AccountPages
         // No back action is passed, so sign-out is the only way off this page.
         return UI.Page(L.Get("set_new_password_title"), null,
             save,
-            UI.Text(L.Get("set_new_password_intro"), 14, FontWeight.Normal, null, true),
+            UI.Text(L.Get("set_new_password_intro")),
             typed,
             new StackPanel
             {
@@ -317,8 +315,7 @@ public static class AccountPages
 
         return UI.Page(L.Get("delete_account"), () => shell.Pop(), null,
             UI.Group(UI.Also(new Border { Padding = new Thickness(16) },
-                b => b.Child = UI.Text(L.Get("delete_account_warning"), 14, FontWeight.Normal,
-                                      null, true))),
+                b => b.Child = UI.Text(L.Get("delete_account_warning")))),
             new StackPanel
             {
                 Spacing = 8,

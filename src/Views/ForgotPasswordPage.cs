@@ -74,7 +74,7 @@ public sealed class ForgotPasswordPage : UserControl
         // The shared fields and the error line are reused between renders, so take them out of
         // the page being replaced before the new one starts using them.
         foreach (Control field in (Control[])[email, code, newPassword, confirmPassword, error])
-            if (field.Parent is Avalonia.Controls.Panel parent) parent.Children.Remove(field);
+            if (field.Parent is Panel parent) parent.Children.Remove(field);
 
         var children = new System.Collections.Generic.List<Control>();
         if (!codeStep)

@@ -44,9 +44,8 @@ public sealed class NodeMapCard : UserControl
         // A null or unlisted region leaves match null, which makes both coordinates null below.
         var match = node.Region is not null && NodePlaces.TryGetValue(node.Region, out var p) ? p : ((string PlaceKey, double Latitude, double Longitude)?)null;
         // Known regions show a localized city name; otherwise DisplayName, then Name.
-        string title = match is { } v ? L.Get(v.Item1) : (node.DisplayName ?? node.Name);
-        string ip = L.Get("server_ip");
-        return new MapPlace(title, ip, node.Server, match?.Latitude, match?.Longitude, true);
+        string title = match is { } v ? L.Get(v.PlaceKey) : (node.DisplayName ?? node.Name);
+        return new MapPlace(title, L.Get("server_ip"), node.Server, match?.Latitude, match?.Longitude, true);
     }
 
     private readonly MapCanvas canvas = new();

@@ -27,8 +27,8 @@ public static class SettingsPages
         UI.Section(
             L.Get("connection_mode"),
             null, null,
-            UI.Row(L.Get("smart_routing"), null, null, false, true, false, true,
-                () => shell.Push(RoutingInfo(shell)), null)),
+            UI.Row(L.Get("smart_routing"), chevron: true,
+                onClick: () => shell.Push(RoutingInfo(shell)))),
         // Debug builds only; an empty placeholder keeps the page's list the same otherwise.
         BuildChannel.ShowsDebugTools
             ? UI.Group(UI.Row(L.Get("debug_tools"), chevron: true,
@@ -39,10 +39,10 @@ public static class SettingsPages
     /// Passes shell.Pop as the back action, so this page should be opened with shell.Push, as the
     /// smart-routing row does.
     /// </summary>
-    public static Control RoutingInfo(Shell shell) => UI.Page(L.Get("smart_routing"), shell.Pop,null,
+    public static Control RoutingInfo(Shell shell) => UI.Page(L.Get("smart_routing"), shell.Pop, null,
         UI.Also(new StackPanel { Spacing = 16, Margin = new Thickness(4, 0) }, s =>
         {
-            s.Children.Add(UI.Text(L.Get("routing_info_title"), 17, FontWeight.SemiBold, null, true));
+            s.Children.Add(UI.Text(L.Get("routing_info_title"), 17, FontWeight.SemiBold));
             // The outside-China text comes before the China text.
             s.Children.Add(UI.Secondary(L.Get("routing_info_outside"), 15));
             s.Children.Add(UI.Secondary(L.Get("routing_info_china"), 15));

@@ -190,7 +190,7 @@ public static class UI
             BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(0),
             Padding = new Thickness(16, 12), HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            IsEnabled = enabled, Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand)
+            IsEnabled = enabled, Cursor = new Cursor(StandardCursorType.Hand)
         };
         button.Click += (_, _) => onClick();
         return button;
@@ -210,7 +210,7 @@ public static class UI
             Classes = { "accent" }, HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
             Height = 44, CornerRadius = new CornerRadius(12),
-            Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand)
+            Cursor = new Cursor(StandardCursorType.Hand)
         };
         b.Click += (_, _) => onClick();
         return b;
@@ -222,7 +222,7 @@ public static class UI
         {
             Content = Text(text, 14, color: color ?? B.TealBrush, wrap: false),
             Background = Brushes.Transparent, BorderThickness = new Thickness(0),
-            Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand)
+            Cursor = new Cursor(StandardCursorType.Hand)
         };
         // This overrides the theme's disabled background, so a disabled link stays transparent and
         // does not show a filled box.
@@ -242,7 +242,7 @@ public static class UI
             CornerRadius = new CornerRadius(8)
         };
         // Only Enter triggers the callback. Other keys go to the box as usual.
-        if (onEnter != null) box.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) onEnter(); };
+        if (onEnter != null) box.KeyDown += (_, e) => { if (e.Key == Key.Enter) onEnter(); };
         return box;
     }
 
@@ -267,7 +267,7 @@ public static class UI
                 Background = isSelected ? B.TealBrush : Brushes.Transparent,
                 BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(8, 8), Margin = new Thickness(2),
-                Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand)
+                Cursor = new Cursor(StandardCursorType.Hand)
             };
             if (isSelected) button.Classes.Add("accent");
             // The highlight is fixed when the control is built. Clicking only reports the option,
