@@ -73,7 +73,7 @@ public sealed class DevicesPage : UserControl
                         CornerRadius = new CornerRadius(50),
                         Padding = new Thickness(8, 2),
                         VerticalAlignment = VerticalAlignment.Center,
-                        Child = UI.Text(L.Get("this_phone"), 12, FontWeight.Bold, brand.TealBrush),
+                        Child = UI.Text(L.Get("this_computer"), 12, FontWeight.Bold, brand.TealBrush),
                     });
 
                 var info = new StackPanel { Spacing = 2, Children = { name } };
@@ -108,7 +108,7 @@ public sealed class DevicesPage : UserControl
 
     async Task Remove(APIClient.DeviceListResponse.Device device, bool isThisComputer)
     {
-        var message = isThisComputer ? L.Get("remove_this_phone_confirm") : L.Format("remove_device_confirm", device.Name);
+        var message = isThisComputer ? L.Get("remove_this_computer_confirm") : L.Format("remove_device_confirm", device.Name);
         // Index 0 is the remove button. Cancel, or any other result, leaves everything as it was.
         var choice = await shell.Alert(null, message, 0, [L.Get("remove"), L.Get("cancel")]);
         if (choice != 0) return;
